@@ -1,0 +1,7 @@
+namespace StubInstaller.Models
+{
+    public class ProxySettingLegacy
+    {
+        public string Url { get; set; }
+    }
+}

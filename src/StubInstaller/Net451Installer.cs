@@ -1,0 +1,173 @@
+using StubInstaller.Utilities;
+using System.IO;
+using System;
+
+namespace StubInstaller
+{
+    /// <summary>
+    /// Installer path for machines with .NET 4.5.1 or later: restarts existing components,
+    /// reinstalls those that will not start, then installs the tray and health service.
+    /// </summary>
+    class Net451Installer
+    {
+        public static void Install(bool serviceExists, bool driverExists, bool heathServiceExists)
+        {
+            // An already installed service only gets the health service refreshed; the same check
+            // further down therefore never runs.
+            if(serviceExists)
+            {
+                Log.Info("Service Already Installed");
+                Installer.InstallHealthService();
+                return;
+            }
+            
+            // The all-x placeholder identifier is rejected only when there is no install key to
+            // fall back on.
+            if (string.IsNullOrEmpty(Config.InstallKey) && Config.ApiKey.ToLower() == "xxxxxxxx-xxxx-xxxx-xxxx-xxxxxxxxxxxx")
+            {
+                Log.Error("Invalid uniqueidentifier provided");
+                return;
+            }
+
+            var delayedStartRequired = false;
+
+            // Fetched before any download so a server-provided proxy is already set in Config.
+            Functions.GetProxySetting();
+
+            if (!File.Exists(AppPaths.ServicePath + ".config"))
+            {
+                Installer.InstallConfigFile(Config.Version);
+            }
+            if(File.Exists(@"C:\ProgramData\Microsoft\Windows\Start Menu\Programs\StartUp\EvroRia.lnk"))
+            {
+                File.Delete(@"C:\ProgramData\Microsoft\Windows\Start Menu\Programs\StartUp\EvroRia.lnk");
+            }
+            if (serviceExists)
+            {
+                // Each component is given 30 s to start; one that still fails is removed, and if
+                // it remains registered with its file present the install stops.
+                if (ServiceHelper.GetServiceStatus("EvroRiaService") == Constants.ServiceStatus.Running)
+                {
+                    Log.Warning("EvroRiaService already installed");
+                }
+                else
+                {
+                    ServiceHelper.StartService("EvroRiaService", 30000);
+                    if (ServiceHelper.GetServiceStatus("EvroRiaService") != Constants.ServiceStatus.Running)
+                    {
+                        ServiceHelper.StopAndDeleteService("EvroRiaService");
+                        serviceExists = ServiceHelper.IsServiceInstalled("EvroRiaService");
+                        if (serviceExists && File.Exists(AppPaths.ServicePath))
+                        {
+                            Log.Warning("EvroRiaService already installed but failed to start");
+                            delayedStartRequired = true;
+                        }
+                        else
+                        {
+                            serviceExists = false;
+                        }
+                    }
+                    else
+                    {
+                        Log.Info("EvroRiaService already installed");
+                    }
+                }
+            }
+            if (driverExists)
+            {
+                if (ServiceHelper.GetServiceStatus("EvroRiaDriver") == Constants.ServiceStatus.Running)
+                {
+                    Log.Info("EvroRiaDriver already installed");
+                }
+                else
+                {
+                    ServiceHelper.StartService("EvroRiaDriver", 30000);
+                    if (ServiceHelper.GetServiceStatus("EvroRiaDriver") != Constants.ServiceStatus.Running)
+                    {
+                        ServiceHelper.StopAndDeleteService("EvroRiaDriver");
+                        driverExists = ServiceHelper.IsServiceInstalled("EvroRiaDriver");
+                        if (driverExists && File.Exists(AppPaths.DriverSysPath))
+                        {
+                            Log.Warning("EvroRiaDriver already installed but failed to start");
+                            delayedStartRequired = true;
+                        }
+                        else
+                        {
+                            driverExists = false;
+                        }
+                    }
+                    else
+                    {
+                        Log.Info("EvroRiaDriver already installed");
+                    }
+                }
+            }
+            
+            // A health service that cannot be started or removed is only logged and does not abort
+            // the install.
+            if(heathServiceExists)
+            {
+                if (ServiceHelper.GetServiceStatus(Config.HealthServiceName) == Constants.ServiceStatus.Running)
+                {
+                    Log.Info(Config.HealthServiceName + " already installed");
+                }
+                else
+                {
+                    ServiceHelper.StartService(Config.HealthServiceName, 30000);
+                    if (ServiceHelper.GetServiceStatus(Config.HealthServiceName) != Constants.ServiceStatus.Running)
+                    {
+                        ServiceHelper.StopAndDeleteService(Config.HealthServiceName);
+                        heathServiceExists = ServiceHelper.IsServiceInstalled(Config.HealthServiceName);
+                        if (heathServiceExists)
+                        {
+                            Log.Warning(Config.HealthServiceName + " already installed but failed to start");
+                        }
+                    }
+                    else
+                    {
+                        Log.Info(Config.HealthServiceName + " already installed");
+                    }
+                }
+            }
+            // Aborts so a fresh copy is not installed over a component that could not be removed.
+            if (delayedStartRequired)
+            {
+                Log.Error("Install failed");
+                return;
+            }
+
+            // Monitor mode is switched on before the driver and service are installed.
+            Functions.EnableMonitorMode();
+
+            if (!driverExists)
+            {
+                try
+                {
+                    // Old rule files are removed before a fresh driver install; deletion errors
+                    // are ignored so they cannot block it.
+                    if (System.IO.File.Exists(@"C:\Program Files\EvroRia\coreV5.json"))
+                    {
+                        System.IO.File.Delete(@"C:\Program Files\EvroRia\coreV5.json");
+                    }
+                    if (System.IO.File.Exists(Environment.SystemDirectory + @"\drivers\etc\EvroRiaCoreFileRules.db"))
+                    {
+                        System.IO.File.Delete(Environment.SystemDirectory + @"\drivers\etc\EvroRiaCoreFileRules.db");
+                    }
+                }
+                catch
+                {
+
+                }
+
+                Installer.InstallEvroRiaDriver(Config.Version);
+            }
+            if (!serviceExists)
+            {
+                Installer.InstallEvroRiaService(Config.Version);
+            }
+
+            Installer.InstallEvroRiaTray(Config.Version);
+            Installer.InstallHealthService();
+        }
+    }
+}
