@@ -30,6 +30,7 @@ namespace StubInstaller
         public const string ProxySetting = "proxysetting";
         public const string ProxySettingURL = "proxysettingurl";
         public const string ProxyServers = "proxyservers";
+        public const string UpdateURL = "updateurl";
         /// <summary>
         /// Log, Dev and Debug are switch names. Their effect depends on the code that reads the
         /// arguments.

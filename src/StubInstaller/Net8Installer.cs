@@ -104,7 +104,7 @@ namespace StubInstaller
         /// <summary>
         /// Attempts to Install healthservice.exe as Service.
         /// </summary>
-        static void InstallHealthService(bool heathServiceExists)
+        internal static void InstallHealthService(bool heathServiceExists)
         {
             // Every failure in this method is logged and swallowed, so the health service never
             // fails the overall install.
@@ -259,7 +259,7 @@ namespace StubInstaller
         /// <summary>
         /// Attempts to install EvroRiaDriver.sys.
         /// </summary>
-        static bool InstallDriver(bool driverExists)
+        internal static bool InstallDriver(bool driverExists)
         {
             try
             {
@@ -324,7 +324,7 @@ namespace StubInstaller
         /// <summary>
         /// Attempts to install EvroRiaService.exe.
         /// </summary>
-        static bool InstallService(bool serviceExists)
+        internal static bool InstallService(bool serviceExists)
         {
             try
             {

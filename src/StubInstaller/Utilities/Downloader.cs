@@ -11,7 +11,7 @@ namespace StubInstaller.Utilities
     public class Downloader
     {
         private static List<string> _isFolderCreated = new List<string>();
-        private static Dictionary<string, string> _fileListSha256 = new Dictionary<string, string>();
+        private static Dictionary<string, string> _fileListSha256 = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         private const int DownloadAttempts = 3;
 
