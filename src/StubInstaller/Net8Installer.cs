@@ -527,7 +527,7 @@ namespace StubInstaller
             var desktopLibsFolderExists = Directory.Exists(EvroRiaFileManager.SharedDesktopLibsPath);
             // Each installed runtime file is validated at its final path, and a single invalid
             // file forces a reinstall.
-            var verifyFiles = EvroRiaFileManager.CombinedRuntimeFiles.All(f => Downloader.IsFileValid(f.RunningFileFullPath, f.RunningFileName, true));
+            var verifyFiles = EvroRiaFileManager.CombinedRuntimeFiles.All(f => Downloader.IsFileValid(f.RunningFileFullPath, f.UpdateFileName, true));
 
             bool result = coreLibsFolderExists && desktopLibsFolderExists && verifyFiles;
 

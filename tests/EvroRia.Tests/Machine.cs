@@ -10,7 +10,8 @@ namespace EvroRia.Tests
 {
     /// <summary>
     /// A scratch machine for runs of the programs: its own working folder (with the drivers folder
-    /// that stands for System32\drivers), Mono registry, sc.exe stand-in table, HOME and PATH.
+    /// that stands for System32\drivers), Mono registry, sc.exe stand-in table, Windows Installer
+    /// stand-in products, HOME and PATH.
     /// </summary>
     public sealed class Machine : IDisposable
     {
@@ -38,6 +39,7 @@ namespace EvroRia.Tests
             };
             info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Folder, "registry");
             info.EnvironmentVariables["SC_TABLE"] = Path.Combine(Folder, "sc-table");
+            info.EnvironmentVariables["MSI_PRODUCTS"] = Path.Combine(Folder, "msi-products");
             info.EnvironmentVariables["HOME"] = Folder;
             info.EnvironmentVariables["PATH"] = Path.Combine(RepoRoot, "stubs", "commands") + ":" + Environment.GetEnvironmentVariable("PATH");
             using (var process = Process.Start(info))

@@ -5,6 +5,7 @@ using StubInstaller.Utilities;
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using Xunit;
 
 namespace EvroRia.Tests
@@ -40,9 +41,11 @@ namespace EvroRia.Tests
             {
                 File.Delete(repo.PathOf("10.99.0/evroria_X64_10.99.0.zip"));
 
-                Assert.Equal(0, machine.Run("StubInstaller.exe", JobTests.InstallArgs(repo, "10.99.0")));
+                Assert.Equal(0, machine.Run("StubInstaller.exe", JobTests.InstallArgs(repo, "10.99.0", "debug")));
 
                 Assert.Contains("Failed to install EvroRia from ZIP file.", machine.Output);
+                Assert.Contains("Downloading: " + repo.Url + "//repository/DotNetRuntimes/ucrt/X64/ucrtbase_dll.bin", machine.Output);
+                Assert.Equal(File.ReadAllText(repo.PathOf("DotNetRuntimes/ucrt/X64/ucrtbase_dll.bin")), File.ReadAllText(machine.PathOf("EvroRia/ucrtbase.dll")));
                 Assert.Equal(File.ReadAllText(repo.PathOf("10.99.0/X64/EvroRiaService_exe.bin")), File.ReadAllText(machine.PathOf("EvroRia/EvroRiaService.exe")));
                 Assert.True(File.Exists(machine.PathOf("EvroRia/Newtonsoft.Json.dll")));
                 Assert.Contains("EvroRiaService:RUNNING", machine.Services);
@@ -69,6 +72,23 @@ namespace EvroRia.Tests
                 Assert.Contains("does not match source file SHA", machine.Output);
                 Assert.Equal(File.ReadAllText(repo.PathOf("DotNetRuntimes/8.0.8/X64/Microsoft.NETCore.App/System_Runtime_dll.bin")),
                              File.ReadAllText(machine.PathOf(@"EvroRia\shared\microsoft.netcore.app\8.0.8/System.Runtime.dll")));
+            }
+        }
+
+        [Fact]
+        public void CorruptedRuntimeFileIsReinstalledByTheNextInstall()
+        {
+            using (var repo = new Repository())
+            using (var machine = new Machine())
+            {
+                var coreclr = machine.PathOf(@"EvroRia\shared\microsoft.netcore.app\8.0.8/coreclr.dll");
+                Assert.Equal(0, machine.Run("StubInstaller.exe", JobTests.InstallArgs(repo, "10.99.0")));
+                File.WriteAllText(coreclr, "corrupted");
+
+                Assert.Equal(0, machine.Run("StubInstaller.exe", JobTests.InstallArgs(repo, "10.99.0")));
+
+                Assert.Contains("Installing .Net runtimes.", machine.Output);
+                Assert.Equal(File.ReadAllText(repo.PathOf("DotNetRuntimes/8.0.8/X64/Microsoft.NETCore.App/coreclr_dll.bin")), File.ReadAllText(coreclr));
             }
         }
 
@@ -130,6 +150,43 @@ namespace EvroRia.Tests
             Assert.Equal("file://" + root + "/beta.evroria", Functions.ValidateAPI("file://" + root + "/Beta.EvroRia", "KEY"));
             Assert.Equal("https://api.evroria.example/", Functions.ValidateAPI("file://" + root + "/other"));
             Directory.Delete(root, true);
+        }
+
+        [Fact]
+        public void UninstallRemovesOlderMsiInstallsOfEvroRiaAndTheirLeftovers()
+        {
+            using (var repo = new Repository())
+            using (var machine = new Machine())
+            {
+                const string agent = "{A1B2C3D4-1111-4A4A-8B8B-0123456789AB}", remediator = "{B2C3D4E5-2222-4B4B-9C9C-123456789ABC}",
+                             other = "{C3D4E5F6-3333-4C4C-8D8D-23456789ABCD}";
+                var products = Directory.CreateDirectory(machine.PathOf("msi-products")).FullName;
+                File.WriteAllText(machine.PathOf("remediator.exe"), "remediator");
+                File.WriteAllText(machine.PathOf("tool.exe"), "tool");
+                File.WriteAllText(Path.Combine(products, agent), "ProductName=EvroRia Agent\n");
+                File.WriteAllText(Path.Combine(products, remediator), "ProductName=EvroRia Remediator\nUninstallResult=1603\n" +
+                                  "Component={C1000000-0000-4000-8000-000000000001} " + machine.PathOf("remediator.exe") + "\n" +
+                                  @"Component={C1000000-0000-4000-8000-000000000002} 02:\SOFTWARE\EvroRiaRemediator\InstallPath");
+                File.WriteAllText(Path.Combine(products, other), "ProductName=Contoso Tools\nComponent={C1000000-0000-4000-8000-000000000003} " + machine.PathOf("tool.exe"));
+                var arp = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + agent;
+                machine.SetValue(arp, "DisplayName", "EvroRia Agent");
+                machine.SetValue(arp, "EstimatedSize", 1024);
+                machine.SetValue(@"SOFTWARE\EvroRiaRemediator", "InstallPath", @"C:\Program Files\EvroRia Remediator");
+                const string registration = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData\S-1-5-18\Products\5E4D3C2B2222B4B4C9C921436587A9CB";
+                machine.SetValue(registration + @"\InstallProperties", "DisplayName", "EvroRia Remediator");
+
+                Assert.Equal(0, machine.Run("StubInstaller.exe", "uninstall", "apiurl=" + repo.Url));
+
+                Assert.Equal(new[] { remediator, other }, Directory.GetFiles(products).Select(Path.GetFileName).OrderBy(f => f));
+                Assert.Null(machine.GetValue(arp, "DisplayName"));
+                Assert.Null(machine.GetValue(arp, "EstimatedSize"));
+                Assert.False(File.Exists(machine.PathOf("remediator.exe")));
+                Assert.Null(machine.GetValue(@"SOFTWARE\EvroRiaRemediator", "InstallPath"));
+                Assert.False(Directory.Exists(machine.PathOf("registry/LocalMachine/" + registration.ToLower().Replace('\\', '/'))));
+                Assert.True(File.Exists(machine.PathOf("tool.exe")));
+                Assert.Contains("Uninstall using Windows Installer Failed 1603", machine.Output);
+                Assert.DoesNotContain("Exception", machine.Output);
+            }
         }
 
         [Fact]

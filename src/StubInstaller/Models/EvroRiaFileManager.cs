@@ -17,7 +17,8 @@ namespace StubInstaller.Models
         public static List<EvroRiaFile> GetMainFiles()
         {
             var files = new[] { "EvroRiaService.exe", "EvroRiaService.dll", "EvroRiaDriver.sys", "EvroRiaDriver.inf", "BrokerAgent.exe",
-                                "EvroRiaTray.exe", "EvroRiaConsent.exe", "EvroRiaElevationui.exe", "EvroRiaBits.dll", "EvroRiaRemediator.exe" }
+                                "EvroRiaTray.exe", "EvroRiaConsent.exe", "EvroRiaElevationui.exe", "EvroRiaBits.dll", "EvroRiaRemediator.exe",
+                                "ucrtbase.dll", "api-ms-win-crt-runtime-l1-1-0.dll", "api-ms-win-crt-heap-l1-1-0.dll", "api-ms-win-crt-string-l1-1-0.dll" }
                 .Select(f => new EvroRiaFile(AppPaths.ServiceFolderPath, f)).ToList();
             files.Add(new EvroRiaFile(AppPaths.HealthServiceFolderPath, "HealthService.exe"));
             return files;
