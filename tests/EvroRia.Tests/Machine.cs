@@ -69,7 +69,8 @@ namespace EvroRia.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             var values = File.Exists(file) ? XElement.Load(file) : new XElement("values");
             values.Elements().Where(e => (string)e.Attribute("name") == name).Remove();
-            values.Add(new XElement("value", new XAttribute("name", name), new XAttribute("type", value is int ? "int" : "string"), value));
+            values.Add(new XElement("value", new XAttribute("name", name), new XAttribute("type", value is int ? "int" : value is byte[] ? "bytearray" : "string"),
+                                      value is byte[] bytes ? Convert.ToBase64String(bytes) : value));
             File.WriteAllText(file, values.ToString());
         }
 

@@ -166,12 +166,14 @@ namespace EvroRia.Tests
                 File.WriteAllText(Path.Combine(products, agent), "ProductName=EvroRia Agent\n");
                 File.WriteAllText(Path.Combine(products, remediator), "ProductName=EvroRia Remediator\nUninstallResult=1603\n" +
                                   "Component={C1000000-0000-4000-8000-000000000001} " + machine.PathOf("remediator.exe") + "\n" +
-                                  @"Component={C1000000-0000-4000-8000-000000000002} 02:\SOFTWARE\EvroRiaRemediator\InstallPath");
+                                  @"Component={C1000000-0000-4000-8000-000000000002} 02:\SOFTWARE\EvroRiaRemediator\InstallPath" + "\n" +
+                                  @"Component={C1000000-0000-4000-8000-000000000004} 02:\SOFTWARE\EvroRiaRemediator\Blob");
                 File.WriteAllText(Path.Combine(products, other), "ProductName=Contoso Tools\nComponent={C1000000-0000-4000-8000-000000000003} " + machine.PathOf("tool.exe"));
                 var arp = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + agent;
                 machine.SetValue(arp, "DisplayName", "EvroRia Agent");
                 machine.SetValue(arp, "EstimatedSize", 1024);
                 machine.SetValue(@"SOFTWARE\EvroRiaRemediator", "InstallPath", @"C:\Program Files\EvroRia Remediator");
+                machine.SetValue(@"SOFTWARE\EvroRiaRemediator", "Blob", new byte[] { 1, 2, 0xFA });
                 const string registration = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData\S-1-5-18\Products\5E4D3C2B2222B4B4C9C921436587A9CB";
                 machine.SetValue(registration + @"\InstallProperties", "DisplayName", "EvroRia Remediator");
 
@@ -182,6 +184,7 @@ namespace EvroRia.Tests
                 Assert.Null(machine.GetValue(arp, "EstimatedSize"));
                 Assert.False(File.Exists(machine.PathOf("remediator.exe")));
                 Assert.Null(machine.GetValue(@"SOFTWARE\EvroRiaRemediator", "InstallPath"));
+                Assert.Null(machine.GetValue(@"SOFTWARE\EvroRiaRemediator", "Blob"));
                 Assert.False(Directory.Exists(machine.PathOf("registry/LocalMachine/" + registration.ToLower().Replace('\\', '/'))));
                 Assert.True(File.Exists(machine.PathOf("tool.exe")));
                 Assert.Contains("Uninstall using Windows Installer Failed 1603", machine.Output);

@@ -359,10 +359,10 @@ namespace StubInstaller.MSIUninstaller
                                 break;
                             case "Binary":
                                 //binary
-                                string[] strarraybin = (string[])Reg.GetValue(RegValue);
+                                byte[] strarraybin = (byte[])Reg.GetValue(RegValue);
                                 for (int i = 0; i < strarraybin.Length; i++)
                                 {
-                                    string str = strarraybin[i];
+                                    string str = strarraybin[i].ToString("X2");
                                     sReconstructRegistryValue = sReconstructRegistryValue + str + @",";
                                 }
                                 sReconstructRegistryValue = sReconstructRegistryValue.Substring(0, sReconstructRegistryValue.Length - 1);
