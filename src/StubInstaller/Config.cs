@@ -75,8 +75,10 @@ namespace StubInstaller
                 {
                     // CreateSubKey opens the key if it already exists, so repeated calls overwrite
                     // the same value.
-                    var k = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run");
-                    k.SetValue("EvroRiaTray", value, RegistryValueKind.String);
+                    using (var k = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run"))
+                    {
+                        k.SetValue("EvroRiaTray", value, RegistryValueKind.String);
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -97,11 +99,13 @@ namespace StubInstaller
             var result = false;
             try
             {
-                var k = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\EvroRia");
-                // The same URL is stored under both RelayURL and ProxyURL, so readers of either
-                // name agree.
-                k.SetValue("RelayURL", RelayURL, RegistryValueKind.String);
-                k.SetValue("ProxyURL", RelayURL, RegistryValueKind.String);
+                using (var k = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\EvroRia"))
+                {
+                    // The same URL is stored under both RelayURL and ProxyURL, so readers of either
+                    // name agree.
+                    k.SetValue("RelayURL", RelayURL, RegistryValueKind.String);
+                    k.SetValue("ProxyURL", RelayURL, RegistryValueKind.String);
+                }
                 result = true;
             }
             catch (Exception ex)
@@ -115,11 +119,13 @@ namespace StubInstaller
         {
             try
             {
-                var k = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\EvroRia");
-                var APIServersList = new List<APIServer>();
-                // This overwrites any existing list with APIUrl as the only entry, at cost 100.
-                APIServersList.Add(new APIServer { name = APIUrl, cost = 100 });
-                k.SetValue("APIServers", JsonHelper.SerializeObject(APIServersList), RegistryValueKind.String);
+                using (var k = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\EvroRia"))
+                {
+                    var APIServersList = new List<APIServer>();
+                    // This overwrites any existing list with APIUrl as the only entry, at cost 100.
+                    APIServersList.Add(new APIServer { name = APIUrl, cost = 100 });
+                    k.SetValue("APIServers", JsonHelper.SerializeObject(APIServersList), RegistryValueKind.String);
+                }
             }
             catch (Exception ex)
             {

@@ -12,9 +12,10 @@ namespace StubInstaller
     {
         public static void Install(bool serviceExists, bool driverExists, bool heathServiceExists)
         {
-            // An already installed service only gets the health service refreshed; the same check
-            // further down therefore never runs.
-            if(serviceExists)
+            // An already running service and driver only get the health service refreshed; any
+            // other existing service or driver goes through the checks further down.
+            if(serviceExists && ServiceHelper.GetServiceStatus("EvroRiaService") == Constants.ServiceStatus.Running
+               && ServiceHelper.GetServiceStatus("EvroRiaDriver") == Constants.ServiceStatus.Running)
             {
                 Log.Info("Service Already Installed");
                 Installer.InstallHealthService();

@@ -191,8 +191,9 @@ namespace StubInstaller
                 try
                 {
                     // The remediator and health service are skipped here; the health service is
-                    // downloaded by InstallHealthService.
-                    if (file.IsRemediator || file.IsHealthService || (file.IsService && serviceExists) || (file.IsDriver && driverExists))
+                    // downloaded by InstallHealthService. The files of an existing service are
+                    // skipped only while they are still in place.
+                    if (file.IsRemediator || file.IsHealthService || (file.IsService && serviceExists && file.RunningFileExist) || (file.IsDriver && driverExists))
                     {
                         continue;
                     }
@@ -614,9 +615,8 @@ namespace StubInstaller
                 {
 
                     // Files whose directory path contains "netcore.app" come from the NETCore.App
-                    // folder, and all others come from WindowsDesktop.App. The match is
-                    // case-sensitive.
-                    ServerFileName = $"Microsoft.{((file.DirectoryPath.Contains("netcore.app")) ? "NETCore" : "WindowsDesktop")}.App/{file.RunningFileNameOnServer}.bin";
+                    // folder, and all others come from WindowsDesktop.App. The match ignores case.
+                    ServerFileName = $"Microsoft.{((file.DirectoryPath.ToLower().Contains("netcore.app")) ? "NETCore" : "WindowsDesktop")}.App/{file.RunningFileNameOnServer}.bin";
                     
                     if (!Downloader.DownloadFile($"{Config.UpdateURL}/repository/DotNetRuntimes/8.0.8/{SysInfo.CPU}/{ServerFileName}", file))
                     {
@@ -681,13 +681,14 @@ namespace StubInstaller
                     return false;
                 }
 
-                // If decompression fails, the temp folder stays in place and the method still
-                // returns true.
+                // If decompression fails, the temp folder stays in place and the caller falls back
+                // to downloading the files one by one.
                 if (FileService.DecompressFile(tempFile, AppPaths.ServiceFolderPath))
                 {
                     Directory.Delete(tempFolder, true);
+                    return true;
                 }
-                return true;
+                return false;
             }
             catch (Exception ex)
             {

@@ -74,7 +74,7 @@ namespace StubInstaller
                     string policyPath = "";
                     foreach (var browserPolicy in browserPolicies)
                     {
-                        // A BrowserType of "1" maps to Chrome and "2" maps to Edge.
+                        // A BrowserType of "1" maps to Chrome and "2" maps to Edge; any other is skipped.
                         if (browserPolicy.BrowserType == "1")
                         {
                             policyPath = ChromePolicyPath;
@@ -82,6 +82,10 @@ namespace StubInstaller
                         else if (browserPolicy.BrowserType == "2")
                         {
                             policyPath = EdgePolicyPath;
+                        }
+                        else
+                        {
+                            continue;
                         }
                         DeleteBrowserPolicyIfExists(browserPolicy.EnforceListKeyName, policyPath, registryView);
                     }

@@ -7,6 +7,7 @@
  * Build: gcc -shared -fPIC -o libadvapi32.so advapi32.c
  */
 #include <ctype.h>
+#include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
@@ -23,10 +24,10 @@
 #define MAX_KEYS 256
 #define PATH_LENGTH 4096
 
-/* The folders of the open keys; a handle is its index plus one. */
+/* The folders of the open keys; a handle, pointer-sized as Windows' HKEY, is its index plus one. */
 static char *open_keys[MAX_KEYS];
 
-int RegOpenKeyEx(int hive, const char *subKey, int options, int samDesired, int *key)
+int RegOpenKeyEx(int hive, const char *subKey, int options, int samDesired, intptr_t *key)
 {
     char path[PATH_LENGTH];
     const char *store = hive == HKEY_CURRENT_USER ? getenv("HOME") : getenv("MONO_REGISTRY_PATH");
@@ -88,7 +89,7 @@ static int value_type(const char *type)
     return 0;
 }
 
-int RegQueryValueExA(int key, const char *valueName, int reserved, int *type, char *data, int *dataLength)
+int RegQueryValueExA(intptr_t key, const char *valueName, int reserved, int *type, char *data, int *dataLength)
 {
     if (key < 1 || key > MAX_KEYS || !open_keys[key - 1])
         return ERROR_INVALID_HANDLE;
@@ -127,7 +128,7 @@ int RegQueryValueExA(int key, const char *valueName, int reserved, int *type, ch
     return result;
 }
 
-int RegCloseKey(int key)
+int RegCloseKey(intptr_t key)
 {
     if (key < 1 || key > MAX_KEYS || !open_keys[key - 1])
         return ERROR_INVALID_HANDLE;

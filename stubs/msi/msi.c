@@ -5,7 +5,7 @@
  *   Name=Value                  a property: ProductName, UpgradeCode, AssignmentType, ...
  *   UninstallResult=1603        what its uninstall returns (0 when the line is missing)
  *   Component={code} key path   a component and its key path: a file path, or a registry path
- *                               in the form 02:\SOFTWARE\Key\Value
+ *                               in the form 02:\SOFTWARE\Key\Value; with none it is absent
  * A successful uninstall removes the product's file, and with it its component registrations.
  * Under Mono the imports without a CharSet pass UTF-8 strings, the CharSet.Unicode ones UTF-16.
  * Build: gcc -shared -fPIC -o libmsi.so msi.c
@@ -25,6 +25,7 @@
 #define ERROR_UNKNOWN_PROPERTY 1608
 #define INSTALLSTATE_UNKNOWN -1
 #define INSTALLSTATE_MOREDATA -3
+#define INSTALLSTATE_ABSENT 2
 #define INSTALLSTATE_LOCAL 3
 #define CODE_LENGTH 38
 #define LINE_LENGTH 4096
@@ -216,6 +217,8 @@ int MsiGetComponentPath(const char *product, const char *component, char *pathBu
     char keyPath[LINE_LENGTH];
     if (!component_of(product, component, keyPath))
         return INSTALLSTATE_UNKNOWN;
+    if (!keyPath[0])
+        return INSTALLSTATE_ABSENT;
     int fits = (int)strlen(keyPath) < *pathLength;
     if (fits)
         strcpy(pathBuf, keyPath);

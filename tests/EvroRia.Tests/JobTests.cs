@@ -44,6 +44,16 @@ namespace EvroRia.Tests
                 Assert.True(File.Exists(machine.PathOf("drivers/EvroRiaDriver.sys")));
                 Assert.Equal(new[] { "EvroRiaService:RUNNING", "HealthTLService:RUNNING" }, machine.Services);
                 Assert.Equal("\"EvroRia/EvroRiaTray.exe\"", machine.GetValue(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", "EvroRiaTray"));
+
+                // A stopped service is started again, and a missing driver installed again.
+                var service = machine.PathOf("sc-table/EvroRiaService");
+                File.WriteAllText(service, File.ReadAllText(service).Replace("state=RUNNING", "state=STOPPED"));
+                File.Delete(machine.PathOf("drivers/EvroRiaDriver.sys"));
+
+                Assert.Equal(0, machine.Run("StubInstaller.exe", InstallArgs(repo, "9.5.0")));
+
+                Assert.True(File.Exists(machine.PathOf("drivers/EvroRiaDriver.sys")), machine.Output);
+                Assert.Equal(new[] { "EvroRiaService:RUNNING", "HealthTLService:RUNNING" }, machine.Services);
             }
         }
 

@@ -53,6 +53,30 @@ namespace EvroRia.Tests
         }
 
         [Fact]
+        public void PackageThatFailsToDecompressOverAnExistingServiceFallsBackToFileByFileDownload()
+        {
+            using (var repo = new Repository())
+            using (var machine = new Machine())
+            {
+                Assert.Equal(0, machine.Run("StubInstaller.exe", JobTests.InstallArgs(repo, "10.99.0")));
+                File.WriteAllText(repo.PathOf("10.99.0/evroria_X64_10.99.0.zip"), "corrupted");
+
+                Assert.Equal(0, machine.Run("StubInstaller.exe", JobTests.InstallArgs(repo, "10.99.0")));
+
+                Assert.Contains("Unable to decompress", machine.Output);
+                Assert.Equal(File.ReadAllText(repo.PathOf("10.99.0/X64/EvroRiaService_exe.bin")), File.ReadAllText(machine.PathOf("EvroRia/EvroRiaService.exe")));
+                Assert.Contains("EvroRiaService:RUNNING", machine.Services);
+            }
+        }
+
+        [Fact]
+        public void RuntimeFilesInMixedCaseFoldersKeepTheirServerNames()
+        {
+            var file = StubInstaller.Models.EvroRiaFile.CreateRuntimeFile(@"C:\Program Files\EvroRia\shared\Microsoft.NETCore.App\8.0.8", "coreclr.dll");
+            Assert.Equal("netcore-coreclr_dll.bin", file.UpdateFileName);
+        }
+
+        [Fact]
         public void FileWhoseShaDiffersIsDeletedAndFetchedAgain()
         {
             using (var repo = new Repository())
@@ -167,13 +191,18 @@ namespace EvroRia.Tests
                 File.WriteAllText(Path.Combine(products, remediator), "ProductName=EvroRia Remediator\nUninstallResult=1603\n" +
                                   "Component={C1000000-0000-4000-8000-000000000001} " + machine.PathOf("remediator.exe") + "\n" +
                                   @"Component={C1000000-0000-4000-8000-000000000002} 02:\SOFTWARE\EvroRiaRemediator\InstallPath" + "\n" +
-                                  @"Component={C1000000-0000-4000-8000-000000000004} 02:\SOFTWARE\EvroRiaRemediator\Blob");
+                                  @"Component={C1000000-0000-4000-8000-000000000004} 02:\SOFTWARE\EvroRiaRemediator\Blob" + "\n" +
+                                  @"Component={C1000000-0000-4000-8000-000000000006} -1:\SOFTWARE\EvroRiaRemediator\Machine" + "\n" +
+                                  // Shared with Contoso Tools, then one that is absent: neither is removed.
+                                  "Component={C1000000-0000-4000-8000-000000000003} " + machine.PathOf("tool.exe") + "\n" +
+                                  "Component={C1000000-0000-4000-8000-000000000005}");
                 File.WriteAllText(Path.Combine(products, other), "ProductName=Contoso Tools\nComponent={C1000000-0000-4000-8000-000000000003} " + machine.PathOf("tool.exe"));
                 var arp = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + agent;
                 machine.SetValue(arp, "DisplayName", "EvroRia Agent");
                 machine.SetValue(arp, "EstimatedSize", 1024);
                 machine.SetValue(@"SOFTWARE\EvroRiaRemediator", "InstallPath", @"C:\Program Files\EvroRia Remediator");
                 machine.SetValue(@"SOFTWARE\EvroRiaRemediator", "Blob", new byte[] { 1, 2, 0xFA });
+                machine.SetValue(@"SOFTWARE\EvroRiaRemediator", "Machine", "per-machine");
                 const string registration = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData\S-1-5-18\Products\5E4D3C2B2222B4B4C9C921436587A9CB";
                 machine.SetValue(registration + @"\InstallProperties", "DisplayName", "EvroRia Remediator");
 
@@ -183,8 +212,10 @@ namespace EvroRia.Tests
                 Assert.Null(machine.GetValue(arp, "DisplayName"));
                 Assert.Null(machine.GetValue(arp, "EstimatedSize"));
                 Assert.False(File.Exists(machine.PathOf("remediator.exe")));
+                Assert.Equal("remediator", File.ReadAllText(machine.PathOf(@"$DirectoryPath\FileBackup\" + machine.PathOf("remediator.exe"))));
                 Assert.Null(machine.GetValue(@"SOFTWARE\EvroRiaRemediator", "InstallPath"));
                 Assert.Null(machine.GetValue(@"SOFTWARE\EvroRiaRemediator", "Blob"));
+                Assert.Null(machine.GetValue(@"SOFTWARE\EvroRiaRemediator", "Machine"));
                 Assert.False(Directory.Exists(machine.PathOf("registry/LocalMachine/" + registration.ToLower().Replace('\\', '/'))));
                 Assert.True(File.Exists(machine.PathOf("tool.exe")));
                 Assert.Contains("Uninstall using Windows Installer Failed 1603", machine.Output);

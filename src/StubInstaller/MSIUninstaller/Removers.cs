@@ -142,8 +142,8 @@ namespace StubInstaller.MSIUninstaller
                     // BackUpRegistry needs at least two characters.
                     if (!string.IsNullOrEmpty(DelString) && DelString.Length > 2)
                     {
-                        // Check if the first character of DelString is not a number
-                        if (!DelString.Substring(0, 1).All(char.IsNumber))
+                        // Check if the first character of DelString is not a number, nor the '-' of the -1 root
+                        if (!DelString.Substring(0, 1).All(char.IsNumber) && !DelString.StartsWith("-"))
                         {
                             // Directory Path GET
                             string sDirPath = Path.GetDirectoryName(DelString);
@@ -158,6 +158,8 @@ namespace StubInstaller.MSIUninstaller
                             {
                                 // Back up the file
                                 string sFileRenameString = @"$DirectoryPath\FileBackup\" + DelString.Replace(":", "");
+                                Directory.CreateDirectory(Path.GetDirectoryName(sFileRenameString));
+                                File.Copy(DelString, sFileRenameString, true);
                                 FileVersionInfo fileVersion = FileVersionInfo.GetVersionInfo(DelString);
                                 WriteFilesToCache(fileVersion.InternalName, fileVersion.FileVersion, DelString, sFileRenameString);
                             }
@@ -199,13 +201,13 @@ namespace StubInstaller.MSIUninstaller
                         //1	The package is assigned per-machine.
                         {
                             case "0":
-                                Item = Item.Replace("21:", "HKCU:");
+                                Item = Item.Replace("-1:", "HKCU:");
                                 break;
                             case "1":
-                                Item = Item.Replace("02:", "HKLM:");
+                                Item = Item.Replace("-1:", "HKLM:");
                                 break;
                             default:
-                                Item = Item.Replace("02:", "HKLM:");
+                                Item = Item.Replace("-1:", "HKLM:");
                                 break;
                         }
                         break;
@@ -354,8 +356,9 @@ namespace StubInstaller.MSIUninstaller
                                     string str = strarray[i];
                                     sReconstructRegistryValue = sReconstructRegistryValue + str + @";";
                                 }
-                                // The separator after the last element is trimmed off.
-                                sReconstructRegistryValue = sReconstructRegistryValue.Substring(0, sReconstructRegistryValue.Length - 1);
+                                // The separator after the last element is trimmed off; an empty list has none.
+                                if (strarray.Length > 0)
+                                    sReconstructRegistryValue = sReconstructRegistryValue.Substring(0, sReconstructRegistryValue.Length - 1);
                                 break;
                             case "Binary":
                                 //binary
@@ -365,7 +368,8 @@ namespace StubInstaller.MSIUninstaller
                                     string str = strarraybin[i].ToString("X2");
                                     sReconstructRegistryValue = sReconstructRegistryValue + str + @",";
                                 }
-                                sReconstructRegistryValue = sReconstructRegistryValue.Substring(0, sReconstructRegistryValue.Length - 1);
+                                if (strarraybin.Length > 0)
+                                    sReconstructRegistryValue = sReconstructRegistryValue.Substring(0, sReconstructRegistryValue.Length - 1);
                                 break;
                             default:
                                 sReconstructRegistryValue = Reg.GetValue(RegValue).ToString();
@@ -515,10 +519,10 @@ namespace StubInstaller.MSIUninstaller
                 {
                     rv.AddRange(ShimRegistryCollection(regARPUninstallLookup));
                 }
-                if (PowerShell.TestPath(regARPUninstall + ProductCode))
-                {
-                    rv.AddRange(ShimRegistryCollection(regARPUninstall + ProductCode));
-                }
+            }
+            if (PowerShell.TestPath(regARPUninstall + ProductCode))
+            {
+                rv.AddRange(ShimRegistryCollection(regARPUninstall + ProductCode));
             }
             return rv;
         }

@@ -23,7 +23,7 @@ namespace StubInstaller.Models
             RunningFileNameOnServer = fileName.Replace(".", "_");
             RunningFileFullPath = Path.Combine(folderPath, fileName);
             IsBrokerAgent = fileName.Equals("BrokerAgent.exe", System.StringComparison.OrdinalIgnoreCase);
-            IsRuntimeBinary = folderPath.Contains(@"shared\microsoft.");
+            IsRuntimeBinary = folderPath.ToLower().Contains(@"shared\microsoft.");
             IsService = fileName.Equals("evroriaservice.exe", System.StringComparison.OrdinalIgnoreCase)
                         || fileName.Equals("evroriaservice.dll", System.StringComparison.OrdinalIgnoreCase);
             IsDriver = fileName.Equals("evroriadriver.sys", System.StringComparison.OrdinalIgnoreCase);
@@ -32,7 +32,7 @@ namespace StubInstaller.Models
 
             UpdateFileName = RunningFileNameOnServer + ".bin";
             UpdateFileName = IsRuntimeBinary
-                                 ? (folderPath.Contains(@"shared\microsoft.netcore.app") ? "netcore-" : "windowsdesktop-") + UpdateFileName
+                                 ? (folderPath.ToLower().Contains(@"shared\microsoft.netcore.app") ? "netcore-" : "windowsdesktop-") + UpdateFileName
                                  : UpdateFileName;
         }
 

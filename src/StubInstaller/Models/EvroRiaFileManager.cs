@@ -5,8 +5,8 @@ namespace StubInstaller.Models
 {
     /// <summary>
     /// The files of a current agent. Each Get method returns a new list, so callers may add to
-    /// it. The runtime folders are written with backslashes and in lower case, because
-    /// EvroRiaFile picks the server names by them.
+    /// it. The runtime folders are written with backslashes, because EvroRiaFile picks the server
+    /// names by them.
     /// </summary>
     public static class EvroRiaFileManager
     {

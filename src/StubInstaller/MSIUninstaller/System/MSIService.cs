@@ -176,6 +176,7 @@ namespace StubInstaller.MSIUninstaller.System
             foreach (string sComp in GetComponentList())
             {
                 iValueSize = 1024;
+                sbValueBuf.Clear();
                 int iResult = MsiGetComponentPath(szProductCode, sComp, sbValueBuf, ref iValueSize);
 
                 string sbtmp = sbValueBuf.ToString().ToLower();
@@ -234,7 +235,7 @@ namespace StubInstaller.MSIUninstaller.System
             StringBuilder ProductBuf = new StringBuilder(1024);
             int iiReturnValue = 0;
             int iiIndex = 0;
-            while ((foundit == false) && (iiReturnValue != 259))
+            while ((foundit == false) && (iiReturnValue == 0))
             {
                 ProductBuf.Remove(0, ProductBuf.Length);
                 iiReturnValue = MsiEnumClients(szComponent, iiIndex, ProductBuf);

@@ -19,13 +19,13 @@ namespace StubInstaller.MSIUninstaller.System
         #region DLLImports
 
         [DllImport("advapi32.dll", EntryPoint = "RegQueryValueExA")]
-        public static extern int RegQueryValueEx(int hKey, string lpValueName, int lpReserved, out int lpType, StringBuilder lpData, ref int lpcbData);
+        public static extern int RegQueryValueEx(IntPtr hKey, string lpValueName, int lpReserved, out int lpType, StringBuilder lpData, ref int lpcbData);
 
         [DllImport("advapi32.dll", CharSet = CharSet.Auto)]
-        public static extern int RegOpenKeyEx(RegistryHive hKey, string subKey, int ulOptions, int samDesired, out int phkResult);
+        public static extern int RegOpenKeyEx(RegistryHive hKey, string subKey, int ulOptions, int samDesired, out IntPtr phkResult);
 
         [DllImport("advapi32.dll", SetLastError = true)]
-        public static extern int RegCloseKey(int hKey);
+        public static extern int RegCloseKey(IntPtr hKey);
 
         #endregion
 
@@ -96,7 +96,7 @@ namespace StubInstaller.MSIUninstaller.System
 
         public static string GetType(string szHive, string szRegRoot, string szRegValue, int iWow)
         {
-            int hKey = 0;
+            IntPtr hKey = IntPtr.Zero;
             int iRegType = 0;
             int iLen = 0;
             string valueType = "NA";
