@@ -10,7 +10,7 @@ namespace StubInstaller
     /// </summary>
     class Net451Installer
     {
-        public static void Install(bool serviceExists, bool driverExists, bool heathServiceExists)
+        public static void Install(bool serviceExists, bool driverExists, bool healthServiceExists)
         {
             // An already running service and driver only get the health service refreshed; any
             // other existing service or driver goes through the checks further down.
@@ -106,7 +106,7 @@ namespace StubInstaller
             
             // A health service that cannot be started or removed is only logged and does not abort
             // the install.
-            if(heathServiceExists)
+            if(healthServiceExists)
             {
                 if (ServiceHelper.GetServiceStatus(Config.HealthServiceName) == Constants.ServiceStatus.Running)
                 {
@@ -118,8 +118,8 @@ namespace StubInstaller
                     if (ServiceHelper.GetServiceStatus(Config.HealthServiceName) != Constants.ServiceStatus.Running)
                     {
                         ServiceHelper.StopAndDeleteService(Config.HealthServiceName);
-                        heathServiceExists = ServiceHelper.IsServiceInstalled(Config.HealthServiceName);
-                        if (heathServiceExists)
+                        healthServiceExists = ServiceHelper.IsServiceInstalled(Config.HealthServiceName);
+                        if (healthServiceExists)
                         {
                             Log.Warning(Config.HealthServiceName + " already installed but failed to start");
                         }

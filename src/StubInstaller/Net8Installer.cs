@@ -21,7 +21,7 @@ namespace StubInstaller
     /// </summary>
     internal class Net8Installer
     {
-        public static bool Install(bool serviceExists, bool driverExists, bool heathServiceExists)
+        public static bool Install(bool serviceExists, bool driverExists, bool healthServiceExists)
         {
             bool result = false;
 
@@ -77,7 +77,7 @@ namespace StubInstaller
                 if (InstallDriver(driverExists) && InstallService(serviceExists))
                 {
                     InstallBrokerAgent();
-                    InstallHealthService(heathServiceExists);
+                    InstallHealthService(healthServiceExists);
                 }
                 else
                 {
@@ -104,7 +104,7 @@ namespace StubInstaller
         /// <summary>
         /// Attempts to Install healthservice.exe as Service.
         /// </summary>
-        internal static void InstallHealthService(bool heathServiceExists)
+        internal static void InstallHealthService(bool healthServiceExists)
         {
             // Every failure in this method is logged and swallowed, so the health service never
             // fails the overall install.
@@ -124,7 +124,7 @@ namespace StubInstaller
 
                 // The old service is removed before the download is attempted, so a failed
                 // download leaves no health service registered.
-                if (heathServiceExists)
+                if (healthServiceExists)
                 {
                     // Old Health Service should be uninstalled even if the files are not downloaded.
                     StubInstaller.Utilities.ServiceHelper.StopAndDeleteService(Config.HealthServiceName);

@@ -83,14 +83,14 @@ namespace StubInstaller
 
                 var serviceExists = ServiceHelper.IsServiceInstalled("EvroRiaService");
                 var driverExists = ServiceHelper.IsServiceInstalled("EvroRiaDriver");
-                var heathServiceExists = ServiceHelper.IsServiceInstalled(Config.HealthServiceName);
+                var healthServiceExists = ServiceHelper.IsServiceInstalled(Config.HealthServiceName);
                 if (Config.IsVersionAtLeast(10, 2))
                 {
-                    return Net8Installer.Install(serviceExists, driverExists, heathServiceExists) ? 0 : 1;
+                    return Net8Installer.Install(serviceExists, driverExists, healthServiceExists) ? 0 : 1;
                 }
                 if (Functions.IsNet451())
                 {
-                    Net451Installer.Install(serviceExists, driverExists, heathServiceExists);
+                    Net451Installer.Install(serviceExists, driverExists, healthServiceExists);
                     return 0;
                 }
                 Log.Error(".NET Framework 4.5.1 or later is required to install EvroRia version " + Config.Version);
