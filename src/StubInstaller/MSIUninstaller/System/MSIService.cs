@@ -87,18 +87,18 @@ namespace StubInstaller.MSIUninstaller.System
             int hWnd = 0;
             MsiSetInternalUI(INSTALLUILEVEL.INSTALLUILEVEL_NONE, ref hWnd);
 
-            return MsiConfigureProduct(szProductCode, 1, 2);
+            return MsiConfigureProduct(szProductCode, (int)INSTALLLEVEL.INSTALLLEVEL_MINIMUM, (int)INSTALLSTATE.INSTALLSTATE_ABSENT);
         }
 
         public static ArrayList AllProductCodes = new ArrayList();
-        public static ArrayList HashArrary = new ArrayList();
+        public static ArrayList HashArray = new ArrayList();
 
         public static ArrayList LoopInstalledProducts()
         {
             AllProductCodes = MsiEnumProducts();
-            HashArrary = MsiGetProductInfoExtended(AllProductCodes);
+            HashArray = MsiGetProductInfoExtended(AllProductCodes);
 
-            return HashArrary;
+            return HashArray;
         }
 
         public static string GetMSIProductInformation(string szProductCode, string szInformationRequested)
@@ -119,7 +119,7 @@ namespace StubInstaller.MSIUninstaller.System
 
         public static ArrayList MsiGetProductInfoExtended(ArrayList alAllProductCodes)
         {
-            ArrayList MSIArrary2 = new ArrayList();
+            ArrayList MSIArray = new ArrayList();
             string productname = "";
             foreach (string x in alAllProductCodes)
             {
@@ -133,9 +133,9 @@ namespace StubInstaller.MSIUninstaller.System
                 ht.Add("Value", x);
                 ht.Add("Description", x);
                 ht.Add("ExtensionPoint", "<Default/><Icon>@resource.dll,-104</Icon>");
-                MSIArrary2.Add(ht);
+                MSIArray.Add(ht);
             }
-            return MSIArrary2;
+            return MSIArray;
         }
 
 
@@ -145,23 +145,21 @@ namespace StubInstaller.MSIUninstaller.System
             int iCount = 0;
 
             StringBuilder sProductBuf = new StringBuilder(39);
-            string sProductBuf2 = "";
 
 
-            ArrayList MSIArrary = new ArrayList();
+            ArrayList MSIArray = new ArrayList();
 
             while (iReturnVal != 259)
             {
                 iReturnVal = MsiEnumProducts(iCount, sProductBuf);
                 if (iReturnVal == 0)
                 {
-                    sProductBuf2 = sProductBuf.ToString();
-                    MSIArrary.Add((sProductBuf2));
+                    MSIArray.Add(sProductBuf.ToString());
                 }
                 iCount += 1;
 
             }
-            return MSIArrary;
+            return MSIArray;
 
         }
 
@@ -171,7 +169,6 @@ namespace StubInstaller.MSIUninstaller.System
             int iValueSize = 1024;
             StringBuilder sbValueBuf = new StringBuilder(1024);
             ArrayList alComponentPath = new ArrayList();
-            ArrayList alEnumRelatedProducts = new ArrayList();
 
             foreach (string sComp in GetComponentList())
             {
@@ -181,12 +178,7 @@ namespace StubInstaller.MSIUninstaller.System
 
                 string sbtmp = sbValueBuf.ToString().ToLower();
 
-                if (sbtmp == "")
-                {
-                    sbtmp = "123NA123";
-                }
-
-                if (iResult != -1 && sbtmp != "123NA123")
+                if (iResult != -1 && sbtmp != "")
                 {
                     if (sbtmp.IndexOf("\\", sbtmp.Length - 1, 1) == -1)
                     {

@@ -127,7 +127,6 @@ namespace StubInstaller.MSIUninstaller.System
                     {
                         done = true;
 
-                        string pPath = pkeyName.ToString();
                         valueType = RegValueType(iRegType);
                     }
                     else
