@@ -22,7 +22,7 @@ namespace StubInstaller.MSIUninstaller
             {
                 // Removing installer registrations needs admin rights, so nothing is attempted
                 // without them.
-                if (!IsAdministrationRules())
+                if (!IsAdministrator())
                 {
                     Log.Info("Doesn't have admin privilege");
                     return;
@@ -85,7 +85,7 @@ namespace StubInstaller.MSIUninstaller
             {
                 // The static caches are shared, so they must be emptied before each product.
                 Cache.Clear();
-                if (!IsAdministrationRules())
+                if (!IsAdministrator())
                 {
                     Log.Info("Doesn't have admin privilege");
                     return;
@@ -120,10 +120,10 @@ namespace StubInstaller.MSIUninstaller
             Log.Info("Product uninstall Completed for MSI " + productName + " - " + productCode);
         }
         /// <summary>
-        /// Determines if administration rules are available based on the current windowsidentity.
+        /// Determines whether the current Windows identity is in the Administrators role.
         /// </summary>
         /// <returns></returns>
-        public static bool IsAdministrationRules()
+        public static bool IsAdministrator()
         {
             try
             {

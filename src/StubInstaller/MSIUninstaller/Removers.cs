@@ -105,10 +105,7 @@ namespace StubInstaller.MSIUninstaller
             //Should be removed by msiexec /x. We are just double checking.
             try
             {
-                ArrayList splitRemovers = new ArrayList();
-                // MSIService.GetComponentPath returns a new list, which replaces the empty one
-                // created on the line above.
-                splitRemovers = MSIService.GetComponentPath(ProductCode);
+                ArrayList splitRemovers = MSIService.GetComponentPath(ProductCode);
                 splitRemovers.AddRange(Removers.ARPEntries(ProductCode, ProductName));
                 if ((splitRemovers != null) && (splitRemovers.Count > 0))
                 {
@@ -265,7 +262,7 @@ namespace StubInstaller.MSIUninstaller
                             qpos = Item.IndexOf(@"\", spos) + 1;
                             // IndexOf returns -1 when no backslash remains, so qpos becomes 0 and
                             // the loop ends.
-                            if (qpos.ToString() == "0" || NRegRoot == "")
+                            if (qpos == 0 || NRegRoot == "")
                             {
                                 keepgoing = false;
                             }
@@ -284,14 +281,12 @@ namespace StubInstaller.MSIUninstaller
                 if (FoundRegistry)
                 {
                     //64 bit arch with HKLM\SOFTWARE
-                    RegValueType = "NA";
                     // The same found value is checked in both views. It can therefore be cached
                     // twice, once for the native key and once for the WOW6432Node key.
                     RegValueType = RegistryService.GetType(Item.Substring(0, Item.IndexOf(@":")), RegRoot.Substring(RegRoot.IndexOf(@":") + 2), RegValue, 256);
                     if (RegValueType != "NA") { WriteRegistryToCache(RegValueType, RegRoot, RegValue, DeleteParent); }
 
                     //64 bit arch with HKCR
-                    RegValueType = "NA";
                     // Lowering the case lets "software\" match whatever casing the path had. The
                     // HKCR prefix is then rewritten in both cases.
                     RegRoot = RegRoot.ToLower();
@@ -400,12 +395,12 @@ namespace StubInstaller.MSIUninstaller
         /// <returns>boolean</returns>
         public static bool CheckRegistryValueExists(string RegRoot, string RegValue)
         {
-            bool Registry32or64 = false;
+            bool valueExists = false;
             using (RegistryKey Reg = RegistryService.OpenKey(RegRoot, false))
             {
-                Registry32or64 = (Reg != null && Reg.GetValue(RegValue) != null);
+                valueExists = (Reg != null && Reg.GetValue(RegValue) != null);
             }
-            if (!Registry32or64)
+            if (!valueExists)
             {
                 RegRoot = RegRoot.ToLower();
                 RegValue = RegValue.ToLower();
@@ -413,10 +408,10 @@ namespace StubInstaller.MSIUninstaller
                 RegRoot = RegRoot.Replace(@"hkcr:\", @"hkcr:\wow6432node\");
                 using (RegistryKey Reg = RegistryService.OpenKey(RegRoot, false))
                 {
-                    Registry32or64 = (Reg != null && Reg.GetValue(RegValue) != null);
+                    valueExists = (Reg != null && Reg.GetValue(RegValue) != null);
                 }
             }
-            return Registry32or64;
+            return valueExists;
         }
         /// <summary>
         /// Remove registry keys and values in the cache.
