@@ -5,7 +5,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using ServiceStatus = StubInstaller.Constants.ServiceStatus;
 
 namespace StubInstaller
 {

@@ -146,13 +146,13 @@ namespace StubInstaller
                 {
                     // Old rule files are removed before a fresh driver install; deletion errors
                     // are ignored so they cannot block it.
-                    if (System.IO.File.Exists(@"C:\Program Files\EvroRia\coreV5.json"))
+                    if (File.Exists(@"C:\Program Files\EvroRia\coreV5.json"))
                     {
-                        System.IO.File.Delete(@"C:\Program Files\EvroRia\coreV5.json");
+                        File.Delete(@"C:\Program Files\EvroRia\coreV5.json");
                     }
-                    if (System.IO.File.Exists(Environment.SystemDirectory + @"\drivers\etc\EvroRiaCoreFileRules.db"))
+                    if (File.Exists(Environment.SystemDirectory + @"\drivers\etc\EvroRiaCoreFileRules.db"))
                     {
-                        System.IO.File.Delete(Environment.SystemDirectory + @"\drivers\etc\EvroRiaCoreFileRules.db");
+                        File.Delete(Environment.SystemDirectory + @"\drivers\etc\EvroRiaCoreFileRules.db");
                     }
                 }
                 catch

@@ -1,4 +1,3 @@
-using Microsoft.Win32;
 using StubInstaller.Constants;
 using StubInstaller.Models;
 using StubInstaller.Utilities;
@@ -6,11 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.Http.Headers;
-using System.Net.Http;
-using System.ServiceProcess;
 using System.Threading;
-using static StubInstaller.Constants.Constants;
 
 namespace StubInstaller
 {
@@ -127,7 +122,7 @@ namespace StubInstaller
                 if (healthServiceExists)
                 {
                     // Old Health Service should be uninstalled even if the files are not downloaded.
-                    StubInstaller.Utilities.ServiceHelper.StopAndDeleteService(Config.HealthServiceName);
+                    ServiceHelper.StopAndDeleteService(Config.HealthServiceName);
                 }
 
                 Log.Info("Installing Health Service");
@@ -429,8 +424,8 @@ namespace StubInstaller
                 {
                     if( FileService.DecompressFile(compressedfilePath, runtimeFilesfolderPath))
                     {
-                        string[] corefileNames = (Directory.GetFiles(Path.Combine(runtimeFilesfolderPath, SysInfo.CPU.ToLower(), @"Microsoft.Netcore.App"), "*.*", SearchOption.AllDirectories));
-                        string[] desktopfileNames = (Directory.GetFiles(Path.Combine(runtimeFilesfolderPath, SysInfo.CPU.ToLower(), @"Microsoft.WindowsDesktop.App"), "*.*", SearchOption.AllDirectories));
+                        string[] corefileNames = Directory.GetFiles(Path.Combine(runtimeFilesfolderPath, SysInfo.CPU.ToLower(), @"Microsoft.Netcore.App"), "*.*", SearchOption.AllDirectories);
+                        string[] desktopfileNames = Directory.GetFiles(Path.Combine(runtimeFilesfolderPath, SysInfo.CPU.ToLower(), @"Microsoft.WindowsDesktop.App"), "*.*", SearchOption.AllDirectories);
 
                         Log.Info($"Decompressed CoreFiles count: {corefileNames.Length}; DesktopFiles count: {desktopfileNames.Length}");
 

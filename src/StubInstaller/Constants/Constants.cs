@@ -24,8 +24,4 @@ namespace StubInstaller.Constants
         Stop,
         Delete
     }
-
-    public static class Constants
-    {
-    }
 }

@@ -25,7 +25,7 @@ namespace StubInstaller.Utilities
                 if (list.Count > 1)
                 {
                     var low = list.Min(x => x.cost);
-                    list = list.FindAll(x => x.cost == low).ToList();
+                    list = list.FindAll(x => x.cost == low);
                     var index = new Random().Next(list.Count);
                     return list[index].name;
                 }

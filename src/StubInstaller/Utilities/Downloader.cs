@@ -10,7 +10,7 @@ namespace StubInstaller.Utilities
 {
     public class Downloader
     {
-        private static List<string> _isFolderCreated = new List<string>();
+        private static List<string> _createdFolders = new List<string>();
         private static Dictionary<string, string> _fileListSha256 = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         private const int DownloadAttempts = 3;
@@ -70,11 +70,11 @@ namespace StubInstaller.Utilities
                 if (string.IsNullOrWhiteSpace(directoryPath))
                     directoryPath = Path.GetDirectoryName(filePath);
 
-                if (!_isFolderCreated.Contains(directoryPath))
+                if (!_createdFolders.Contains(directoryPath))
                 {
                     if (!Directory.Exists(directoryPath))
                         Directory.CreateDirectory(directoryPath);
-                    _isFolderCreated.Add(directoryPath);
+                    _createdFolders.Add(directoryPath);
                 }
 
                 return true;
