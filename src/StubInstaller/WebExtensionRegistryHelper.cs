@@ -133,12 +133,12 @@ namespace StubInstaller
                         }
                         else
                         {
-			                // Any other value in the key belongs to a different extension and
-			                // stays.
-			                if (specificPolicyKey.GetValue(valueToDelete) != null)
-                			{
-                        		specificPolicyKey.DeleteValue(valueToDelete, false);
-			                }
+                            // Any other value in the key belongs to a different extension and
+                            // stays.
+                            if (specificPolicyKey.GetValue(valueToDelete) != null)
+                            {
+                                specificPolicyKey.DeleteValue(valueToDelete, false);
+                            }
                         }
                     }
                 }

@@ -36,19 +36,19 @@ namespace OverrideTool.Common
             }
         }
 
-        private static string _assemblyPath;
+        private static string _tlPath;
 
         public static string TLPath
         {
             get
             {
-                if (string.IsNullOrEmpty(_assemblyPath))
+                if (string.IsNullOrEmpty(_tlPath))
                 {
                     // Built from ProgramFilesPath once and cached for the life of the process.
-                    _assemblyPath = ProgramFilesPath + @"\evroria";
+                    _tlPath = ProgramFilesPath + @"\evroria";
                 }
 
-                return _assemblyPath;
+                return _tlPath;
             }
         }
     }
