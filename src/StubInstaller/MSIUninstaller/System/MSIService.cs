@@ -178,7 +178,7 @@ namespace StubInstaller.MSIUninstaller.System
 
                 string sbtmp = sbValueBuf.ToString().ToLower();
 
-                if (iResult != -1 && sbtmp != "")
+                if (iResult != (int)INSTALLSTATE.INSTALLSTATE_UNKNOWN && sbtmp != "")
                 {
                     if (sbtmp.IndexOf("\\", sbtmp.Length - 1, 1) == -1)
                     {
